@@ -27,6 +27,14 @@ namespace IDUUDetection.Tests
             Registry.SetValue(key, name, value);
         }
 
+        internal static void SetWmiInstances(string instancesXml)
+        {
+            string dataFile = Path.Combine(Root, Guid.NewGuid().ToString("N") + "-wmi.xml");
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(dataFile, "<Wmi>" + instancesXml + "</Wmi>");
+            Environment.SetEnvironmentVariable("WMI_STANDIN_DATA", dataFile);
+        }
+
         internal static string StartJournal()
         {
             string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
