@@ -581,7 +581,7 @@ namespace IDUUDetection
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + SURIDUUAppDataFolder);
             using (FileStream fs = new FileStream(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + SURIDUUAppDataFolder + logFileName, FileMode.Create, FileAccess.Write))
             {
-                using (StreamWriter sw = new StreamWriter(fs))
+                using (StreamWriter sw = new StreamWriter(fs, Encoding.Unicode)) // the text declares encoding="utf-16"
                 {
                     sw.Write(sb);
                 }

@@ -9,8 +9,9 @@ namespace IDUUDetection.Tests
     using Microsoft.Win32;
 
     /// <summary>
-    /// The test run's own machine: Mono's registry in a temporary folder (set before the first
-    /// registry access, which Mono caches), and a fresh journal folder for each test.
+    /// The test run's own machine in a temporary folder: Mono's registry (set before the first
+    /// registry access, which Mono caches), the data files of the WMI and SetupAPI stand-ins, and a
+    /// fresh journal folder for each test.
     /// </summary>
     internal static class TestMachine
     {
@@ -27,12 +28,22 @@ namespace IDUUDetection.Tests
             Registry.SetValue(key, name, value);
         }
 
+        internal static string WriteFile(string name, string content)
+        {
+            string file = Path.Combine(Root, Guid.NewGuid().ToString("N") + "-" + name);
+            Directory.CreateDirectory(Root);
+            File.WriteAllText(file, content);
+            return file;
+        }
+
         internal static void SetWmiInstances(string instancesXml)
         {
-            string dataFile = Path.Combine(Root, Guid.NewGuid().ToString("N") + "-wmi.xml");
-            Directory.CreateDirectory(Root);
-            File.WriteAllText(dataFile, "<Wmi>" + instancesXml + "</Wmi>");
-            Environment.SetEnvironmentVariable("WMI_STANDIN_DATA", dataFile);
+            Environment.SetEnvironmentVariable("WMI_STANDIN_DATA", WriteFile("wmi.xml", "<Wmi>" + instancesXml + "</Wmi>"));
+        }
+
+        internal static void SetDevices(params string[] lines)
+        {
+            Environment.SetEnvironmentVariable("SETUPAPI_STANDIN_DEVICES", WriteFile("devices.txt", string.Join("\n", lines)));
         }
 
         internal static string StartJournal()
@@ -45,6 +56,11 @@ namespace IDUUDetection.Tests
         internal static XElement Session(string folder)
         {
             return XDocument.Load(Directory.GetFiles(folder, "test-*.xml").Single()).Root;
+        }
+
+        internal static XElement AppData(string fileName)
+        {
+            return XDocument.Load(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + IduuDetection.SURIDUUAppDataFolder + fileName).Root;
         }
     }
 }
