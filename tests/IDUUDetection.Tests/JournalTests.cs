@@ -17,8 +17,8 @@ namespace IDUUDetection.Tests
             Journal.LogElement("Hardware/BIOS", "Version", "0042");
             var drivers = new List<Dictionary<string, object>>
             {
-                new Dictionary<string, object> { { "Driver", "first" } },
-                new Dictionary<string, object> { { "Driver", "second" } },
+                new Dictionary<string, object> { { "Driver", new Dictionary<string, object> { { "Description", "first" } } } },
+                new Dictionary<string, object> { { "Driver", new Dictionary<string, object> { { "Description", "second" } } } },
             };
             Journal.LogElement("Hardware/Devices", "Device", new Dictionary<string, object>
             {
@@ -33,7 +33,7 @@ namespace IDUUDetection.Tests
             Assert.NotNull(session.Element("StartTimeStamp"));
             Assert.Equal("0042", session.XPathSelectElement("Hardware/BIOS/Version").Value);
             Assert.Equal("VEN_8086&DEV_5A84", session.XPathSelectElement("Hardware/Devices/Device/HwDescription").Value);
-            Assert.Equal(new[] { "first", "second" }, session.XPathSelectElements("Hardware/Devices/Device/Drivers/Driver").Select(e => e.Value));
+            Assert.Equal(new[] { "first", "second" }, session.XPathSelectElements("Hardware/Devices/Device/Drivers/Driver/Description").Select(e => e.Value));
             Assert.Equal("detection failed", session.XPathSelectElement("Errors/Error").Value);
             Assert.NotNull(session.Element("EndTimeStamp"));
             string trace = File.ReadAllText(Path.Combine(folder, "trace.log"));
