@@ -11,7 +11,7 @@ namespace System.Management
 
     public class ManagementObjectSearcher
     {
-        public const string DataFileVariable = "WMI_STANDIN_DATA";
+        private const string DataFileVariable = "WMI_STANDIN_DATA";
         private readonly string _className;
 
         public ManagementObjectSearcher(string queryString)
