@@ -137,7 +137,7 @@ namespace IDUUDetection
         /// </summary>
         private string AddPathToDocument(string path)
         {
-            if (!IsValidPath(path))
+            if (path != "" && !IsValidPath(path))
                 throw new ArgumentException(path);
 
             string dependentXpath = AddValuetoXpath("", _ROOTNODENAME);
@@ -177,7 +177,7 @@ namespace IDUUDetection
 
         private bool IsValidPath(string path, string tag)
         {
-            return IsValidPath(path + "/" + tag);
+            return IsValidPath(path == "" ? tag : path + "/" + tag);
         }
 
         /// <summary>

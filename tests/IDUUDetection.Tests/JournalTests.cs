@@ -15,6 +15,7 @@ namespace IDUUDetection.Tests
             string folder = TestMachine.StartJournal();
             Journal.TraceInformation("detection started");
             Journal.LogElement("Hardware/BIOS", "Version", "0042");
+            Journal.LogElement("", "Note", "at the root");
             var drivers = new List<Dictionary<string, object>>
             {
                 new Dictionary<string, object> { { "Driver", new Dictionary<string, object> { { "Description", "first" } } } },
@@ -32,6 +33,7 @@ namespace IDUUDetection.Tests
             var session = TestMachine.Session(folder);
             Assert.NotNull(session.Element("StartTimeStamp"));
             Assert.Equal("0042", session.XPathSelectElement("Hardware/BIOS/Version").Value);
+            Assert.Equal("at the root", session.Element("Note").Value);
             Assert.Equal("VEN_8086&DEV_5A84", session.XPathSelectElement("Hardware/Devices/Device/HwDescription").Value);
             Assert.Equal(new[] { "first", "second" }, session.XPathSelectElements("Hardware/Devices/Device/Drivers/Driver/Description").Select(e => e.Value));
             Assert.Equal("detection failed", session.XPathSelectElement("Errors/Error").Value);
