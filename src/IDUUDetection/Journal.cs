@@ -33,8 +33,9 @@ namespace IDUUDetection
             _listener = new JournalSessionListener(sessionFileNamePrefix, logDirectory);
             string traceFileFullName = Path.Combine(logDirectory, fileNameTraceLog);
             TextWriterTraceListener traceWriter = new TextWriterTraceListener(traceFileFullName);
-            // Any earlier listener is dropped, so only this journal's trace file receives trace
-            // output from here on.
+            // Any earlier listener is closed and dropped, so only this journal's trace file
+            // receives trace output from here on.
+            Trace.Close();
             Trace.Listeners.Clear();
             Trace.Listeners.Add(traceWriter);
             // AutoFlush writes each message at once, so the log is complete even if Close is never
@@ -63,13 +64,14 @@ namespace IDUUDetection
         }
 
         /// <summary>
-        /// Writes the end timestamp and detaches all trace listeners; calling it twice, or before
-        /// Initialize, throws.
+        /// Writes the end timestamp, then closes and detaches all trace listeners; calling it twice,
+        /// or before Initialize, throws.
         /// </summary>
         public static void Close()
         {
             _listener.Close();
             _listener = null;
+            Trace.Close();
             Trace.Listeners.Clear();
         }
 
