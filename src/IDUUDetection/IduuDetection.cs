@@ -334,10 +334,10 @@ namespace IDUUDetection
                     bool filterMatch = false;
                     foreach (string pattern in includePatterns)
                     {
-                        // The 512-byte buffer is reused for every device. If the property call
-                        // fails, the string read here is whatever the last successful call left,
-                        // so a device can inherit the previous device's signature.
-                        if (Regex.Match(Marshal.PtrToStringAuto(hardwareId), pattern).Success)
+                        // The 512-byte buffer is reused for every device, so it is read only when
+                        // the property call succeeded; a device without a hardware ID matches no
+                        // pattern.
+                        if (success && Regex.Match(Marshal.PtrToStringAuto(hardwareId), pattern).Success)
                         {
                             filterMatch = true;
                         }
@@ -646,12 +646,13 @@ namespace IDUUDetection
 
                 while (SetupDiEnumDeviceInfo(devInfo, i, ref devInfoSet))
                 {
-                    SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwSize, hardwareId, 512, ref dwPropRegDataType);
+                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwSize, hardwareId, 512, ref dwPropRegDataType);
 
-                    var currentHwID = Marshal.PtrToStringAuto(hardwareId);
+                    // A failed property call leaves the previous device's text in the buffer, so
+                    // the device gets an empty ID, which matches none of the forms below.
+                    var currentHwID = success ? Marshal.PtrToStringAuto(hardwareId) : string.Empty;
                     // PtrToStringAuto yields null only for a null pointer, so this check seldom
-                    // fires. A failed property call leaves the previous device's text in the
-                    // buffer instead.
+                    // fires.
                     if (currentHwID == null)
                     {
                         i++;
