@@ -286,6 +286,7 @@ namespace IDUUDetection
                         {
                             driverInfo.currentPackageDate = (string)key.GetValue("PackageDate");
                             driverInfo.currentPackageVersion = (string)key.GetValue("PackageVersion");
+                            key.Close();
                         }
                     }
                 }
@@ -829,6 +830,7 @@ namespace IDUUDetection
                                     if(key != null){
                                         driverInfo.currentPackageDate = (string) key.GetValue("PackageDate");
                                         driverInfo.currentPackageVersion = (string) key.GetValue("PackageVersion");
+                                        key.Close();
                                     } else {
                                         Journal.TraceInformation("IDUU-Detection: Subkey is null.");
                                     }
