@@ -592,12 +592,15 @@ namespace IDUUDetection
         private string GetMotherboardManufacturer()
         {
             string motherboardManufacturer = NA;
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_BaseBoard");
-            foreach (ManagementObject managementObject in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_BaseBoard"))
+            using (ManagementObjectCollection baseBoards = searcher.Get())
             {
-                // With several baseboard objects, the last one wins. With none, the result stays
-                // "N/A", which the Intel checks treat as not Intel.
-                motherboardManufacturer = managementObject["Manufacturer"] != null ? managementObject["Manufacturer"].ToString() : NA;
+                foreach (ManagementObject managementObject in baseBoards)
+                {
+                    // With several baseboard objects, the last one wins. With none, the result stays
+                    // "N/A", which the Intel checks treat as not Intel.
+                    motherboardManufacturer = managementObject["Manufacturer"] != null ? managementObject["Manufacturer"].ToString() : NA;
+                }
             }
             return motherboardManufacturer;
         }
@@ -605,10 +608,13 @@ namespace IDUUDetection
         private string GetMotherboardModel()
         {
             string motherboardModel = NA;
-                       ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_BaseBoard");
-            foreach (ManagementObject managementObject in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("select * from Win32_BaseBoard"))
+            using (ManagementObjectCollection baseBoards = searcher.Get())
             {
-                motherboardModel = managementObject["Product"] != null ? managementObject["Product"].ToString() : NA;
+                foreach (ManagementObject managementObject in baseBoards)
+                {
+                    motherboardModel = managementObject["Product"] != null ? managementObject["Product"].ToString() : NA;
+                }
             }
             // The comparison ignores case and surrounding spaces before the model name is remapped
             // to a board name.

@@ -9,7 +9,7 @@ namespace System.Management
     using System.Text.RegularExpressions;
     using System.Xml.Linq;
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string DataFileVariable = "WMI_STANDIN_DATA";
         private readonly string _className;
@@ -24,14 +24,27 @@ namespace System.Management
             _className = Regex.Match(queryString, @"^\s*SELECT\s+\*\s+FROM\s+(\w+)\s*$", RegexOptions.IgnoreCase).Groups[1].Value;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
             string dataFile = Environment.GetEnvironmentVariable(DataFileVariable);
-            if (string.IsNullOrEmpty(dataFile) || _className == "")
+            ManagementObjectCollection instances = new ManagementObjectCollection();
+            if (!string.IsNullOrEmpty(dataFile) && _className != "")
             {
-                return new List<ManagementObject>();
+                instances.AddRange(XDocument.Load(dataFile).Root.Elements(_className).Select(e => new ManagementObject(e)));
             }
-            return XDocument.Load(dataFile).Root.Elements(_className).Select(e => new ManagementObject(e)).ToList();
+            return instances;
+        }
+
+        // The data file is read whole in Get, so nothing stays open to release.
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 
