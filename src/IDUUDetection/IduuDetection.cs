@@ -35,7 +35,7 @@ namespace IDUUDetection
         private static extern IntPtr SetupDiGetClassDevs([In]IntPtr guid, [In]IntPtr Enumerator, [In]IntPtr hwndParent, [In]int Flags);
 
         [DllImport("setupapi.dll",EntryPoint = "SetupDiEnumDeviceInfo")]
-        private static extern bool SetupDiEnumDeviceInfo([In]IntPtr DeviceInfoSet, [In]int Supplies, [In, Out]ref SP_DEVINFO_DATA DeviceInfoData);
+        private static extern bool SetupDiEnumDeviceInfo([In]IntPtr DeviceInfoSet, [In]int MemberIndex, [In, Out]ref SP_DEVINFO_DATA DeviceInfoData);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true, EntryPoint = "SetupDiEnumDriverInfo")]
         private static extern bool SetupDiEnumDriverInfo([In]IntPtr DeviceInfoSet, [In, Out]ref SP_DEVINFO_DATA DeviceInfoData, [In]int DriverType,[In]int MemberIndex, [In, Out]ref SP_DRVINFO_DATA DriverInfoData);
