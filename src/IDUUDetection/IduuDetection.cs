@@ -328,7 +328,7 @@ namespace IDUUDetection
                     Journal.TraceInformation("IDUU-Detection: SetupDiEnumDeviceInfo " + DateTime.Now.ToLongTimeString());
 
                     // Get Hardware Signature
-                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwSize, hardwareId, 512, ref dwPropRegDataType);
+                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwPropRegDataType, hardwareId, 512, ref dwSize);
                     Journal.TraceInformation("IDUU-Detection: SetupDiGetDeviceRegistryProperty: success: " + success.ToString() + "at " + DateTime.Now.ToLongTimeString());
 
                     // Apply signature filter
@@ -358,7 +358,7 @@ namespace IDUUDetection
                     Journal.TraceInformation("IDUU-Detection: Found device " + Marshal.PtrToStringAuto(hardwareId));
 
                     // Check if hardware is ok and enabled
-                    SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_INSTALL_STATE, ref dwSize, buffer, 512, ref dwPropRegDataType);
+                    SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_INSTALL_STATE, ref dwPropRegDataType, buffer, 512, ref dwSize);
                     // The install state is read as a 32-bit value from the start of the shared
                     // buffer. Zero is taken as a working install; any other value drops the device
                     // from the results.
@@ -653,7 +653,7 @@ namespace IDUUDetection
 
                 while (SetupDiEnumDeviceInfo(devInfo, i, ref devInfoSet))
                 {
-                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwSize, hardwareId, 512, ref dwPropRegDataType);
+                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwPropRegDataType, hardwareId, 512, ref dwSize);
 
                     // A failed property call leaves the previous device's text in the buffer, so
                     // the device gets an empty ID, which matches none of the forms below.
@@ -719,7 +719,7 @@ namespace IDUUDetection
                         // The "HwDescription" key holds the signature, not hwDescription.
                         DeviceDetails.Add("HwDescription", driverInfo.hwSignature);
 
-                        SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_INSTALL_STATE, ref dwSize, buffer, 512, ref dwPropRegDataType);
+                        SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_INSTALL_STATE, ref dwPropRegDataType, buffer, 512, ref dwSize);
                         int state = BitConverter.ToInt32(buffer, 0);
                         if (state == 0)
                         {
