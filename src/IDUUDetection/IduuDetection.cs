@@ -307,12 +307,12 @@ namespace IDUUDetection
        
         public void GetAllHardwareInfo(ref List<DriverInfo> driverList, List<string> includePatterns)
         {
-            IntPtr devInfo = new IntPtr();
+            IntPtr devInfoSet = new IntPtr();
             IntPtr hardwareId = new IntPtr();
             Byte[] buffer = new Byte[512];
             hardwareId = Marshal.AllocHGlobal(512);
-            SP_DEVINFO_DATA devInfoSet = new SP_DEVINFO_DATA(); //structure
-            devInfoSet.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
+            SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA(); //structure
+            devInfoData.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             int i = 0;
             uint dwPropRegDataType = 0;
             uint dwSize = 0;
@@ -320,15 +320,15 @@ namespace IDUUDetection
             try
             {
                 
-                devInfo = SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
-                Journal.TraceInformation("IDUU-Detection: SetupDiGetClassDevs. devInfo:  " + devInfo.ToString() + ". " + DateTime.Now.ToLongTimeString());
+                devInfoSet = SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
+                Journal.TraceInformation("IDUU-Detection: SetupDiGetClassDevs. devInfo:  " + devInfoSet.ToString() + ". " + DateTime.Now.ToLongTimeString());
 
-                while (SetupDiEnumDeviceInfo(devInfo, i, ref devInfoSet))
+                while (SetupDiEnumDeviceInfo(devInfoSet, i, ref devInfoData))
                 {
                     Journal.TraceInformation("IDUU-Detection: SetupDiEnumDeviceInfo " + DateTime.Now.ToLongTimeString());
 
                     // Get Hardware Signature
-                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwPropRegDataType, hardwareId, 512, ref dwSize);
+                    bool success = SetupDiGetDeviceRegistryProperty(devInfoSet, ref devInfoData, SPDRP_HARDWAREID, ref dwPropRegDataType, hardwareId, 512, ref dwSize);
                     Journal.TraceInformation("IDUU-Detection: SetupDiGetDeviceRegistryProperty: success: " + success.ToString() + "at " + DateTime.Now.ToLongTimeString());
 
                     // Apply signature filter
@@ -358,7 +358,7 @@ namespace IDUUDetection
                     Journal.TraceInformation("IDUU-Detection: Found device " + Marshal.PtrToStringAuto(hardwareId));
 
                     // Check if hardware is ok and enabled
-                    SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_INSTALL_STATE, ref dwPropRegDataType, buffer, 512, ref dwSize);
+                    SetupDiGetDeviceRegistryProperty(devInfoSet, ref devInfoData, SPDRP_INSTALL_STATE, ref dwPropRegDataType, buffer, 512, ref dwSize);
                     // The install state is read as a 32-bit value from the start of the shared
                     // buffer. Zero is taken as a working install; any other value drops the device
                     // from the results.
@@ -375,7 +375,7 @@ namespace IDUUDetection
                     }
 
 
-                    if (!SetupDiBuildDriverInfoList(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER))
+                    if (!SetupDiBuildDriverInfoList(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER))
                     {
                         // Any failure to build the compatible driver list ends detection for all
                         // remaining devices; the finally block still frees the handles and writes
@@ -387,12 +387,12 @@ namespace IDUUDetection
                         SP_DRVINFO_DATA drvData = new SP_DRVINFO_DATA(); //structure
                         drvData.cbSize = Marshal.SizeOf(typeof(SP_DRVINFO_DATA));
 
-                        driverInfo.DriverClassGUID = devInfoSet.ClassGuid.ToString();
+                        driverInfo.DriverClassGUID = devInfoData.ClassGuid.ToString();
 
                         int j = 0;
 
                         //get all compatable driver versions
-                        SetupDiEnumDriverInfo(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER, j, ref drvData);
+                        SetupDiEnumDriverInfo(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER, j, ref drvData);
                         // The loop depends on the last Win32 error left by the preceding
                         // SetupDiEnumDriverInfo call, so no other call that sets the last error
                         // may run between that call and this test. If enumeration fails with any
@@ -420,11 +420,11 @@ namespace IDUUDetection
                                 {
                                     // The index must be advanced before continue, or the loop
                                     // would read the same entry again and never end.
-                                    SetupDiEnumDriverInfo(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER, ++j, ref drvData);
+                                    SetupDiEnumDriverInfo(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER, ++j, ref drvData);
                                     continue;
                                 }
 
-                                driverInfo.infFile = GetDriverInfoDetail(devInfo, ref devInfoSet, ref drvData);
+                                driverInfo.infFile = GetDriverInfoDetail(devInfoSet, ref devInfoData, ref drvData);
                                 // Check if Is4ID driver
                                 if (driverInfo.hwSignature.StartsWith("PCI") && !string.IsNullOrWhiteSpace(driverInfo.infFile))
                                 {
@@ -463,11 +463,11 @@ namespace IDUUDetection
                                 driverInfo.currentDriverDescription = drvData.Description;
                                 driverInfo.currentDriverVersion = longVer;
                             }
-                            SetupDiEnumDriverInfo(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER, ++j, ref drvData);
+                            SetupDiEnumDriverInfo(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER, ++j, ref drvData);
                         }
                         // The per-device driver list is destroyed before the same SP_DEVINFO_DATA
                         // is reused for the next device index.
-                        SetupDiDestroyDriverInfoList(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER);
+                        SetupDiDestroyDriverInfoList(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER);
                         driverList.Add(driverInfo);
                     }
                     i++;
@@ -479,7 +479,7 @@ namespace IDUUDetection
                 // The finally block always releases the device set and the unmanaged buffer and
                 // writes appdata-dca.xml, even after an exception, so the file can hold a partial
                 // list.
-                SetupDiDestroyDeviceInfoList(devInfo);
+                SetupDiDestroyDeviceInfoList(devInfoSet);
                 Marshal.FreeHGlobal(hardwareId);
                 Journal.TraceInformation("IDUU-Detection: Finished detection at " + DateTime.Now.ToLongTimeString());
 
@@ -492,7 +492,7 @@ namespace IDUUDetection
         /// Returns the INF path for the given driver entry, or null when the detail call fails; the
         /// failure is only logged.
         /// </summary>
-        private string GetDriverInfoDetail(IntPtr devinfo, ref SP_DEVINFO_DATA devInfoSet, ref SP_DRVINFO_DATA drvData)
+        private string GetDriverInfoDetail(IntPtr devInfoSet, ref SP_DEVINFO_DATA devInfoData, ref SP_DRVINFO_DATA drvData)
         {
             // The same variable is passed as both the buffer size and the required size, so a
             // failed call can overwrite the size with the value the API reports.
@@ -506,7 +506,7 @@ namespace IDUUDetection
                 // cbSize must match the native structure size for this process's bitness, or the
                 // call is rejected. A different value here makes every lookup fail.
                 drvDetailData64.cbSize = 1584;  // cbSize of SP_DRVINFO_DETAIL_DATA should be 1584 on 64-bit OS.
-                if (!SetupDiGetDriverInfoDetail(devinfo, ref devInfoSet, ref drvData, ref drvDetailData64, size, ref size))
+                if (!SetupDiGetDriverInfoDetail(devInfoSet, ref devInfoData, ref drvData, ref drvDetailData64, size, ref size))
                 {
                     int errorcode = Marshal.GetLastWin32Error();
                     Journal.TraceError("Error getting detail data: " + errorcode, false);
@@ -521,7 +521,7 @@ namespace IDUUDetection
                 // On 32-bit builds the native structure size is 1570. Pack=4 on the managed struct
                 // keeps its layout in line with that.
                 drvDetailData.cbSize = 1570;  // cbSize of SP_DRVINFO_DETAIL_DATA should be 1570 on 32-bit OS.
-                if (!SetupDiGetDriverInfoDetail(devinfo, ref devInfoSet, ref drvData, ref drvDetailData, size, ref size))
+                if (!SetupDiGetDriverInfoDetail(devInfoSet, ref devInfoData, ref drvData, ref drvDetailData, size, ref size))
                 {
                     int errorcode = Marshal.GetLastWin32Error();
                     Journal.TraceError("Error getting detail data: " + errorcode, false);
@@ -628,11 +628,11 @@ namespace IDUUDetection
 
         private void QuerySetupApi(ref List<DriverInfo> driverList)
         {
-            IntPtr devInfo = new IntPtr();
+            IntPtr devInfoSet = new IntPtr();
             Byte[] buffer = new Byte[512];
             IntPtr hardwareId = Marshal.AllocHGlobal(512);
-            SP_DEVINFO_DATA devInfoSet = new SP_DEVINFO_DATA(); //structure
-            devInfoSet.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
+            SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA(); //structure
+            devInfoData.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             int i = 0;
             uint dwPropRegDataType = 0;
             uint dwSize = 0;
@@ -649,11 +649,11 @@ namespace IDUUDetection
             {
 
                 // Only devices that are present now are listed, from all setup classes.
-                devInfo = SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
+                devInfoSet = SetupDiGetClassDevs(IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, DIGCF_ALLCLASSES | DIGCF_PRESENT);
 
-                while (SetupDiEnumDeviceInfo(devInfo, i, ref devInfoSet))
+                while (SetupDiEnumDeviceInfo(devInfoSet, i, ref devInfoData))
                 {
-                    bool success = SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_HARDWAREID, ref dwPropRegDataType, hardwareId, 512, ref dwSize);
+                    bool success = SetupDiGetDeviceRegistryProperty(devInfoSet, ref devInfoData, SPDRP_HARDWAREID, ref dwPropRegDataType, hardwareId, 512, ref dwSize);
 
                     // A failed property call leaves the previous device's text in the buffer, so
                     // the device gets an empty ID, which matches none of the forms below.
@@ -719,7 +719,7 @@ namespace IDUUDetection
                         // The "HwDescription" key holds the signature, not hwDescription.
                         DeviceDetails.Add("HwDescription", driverInfo.hwSignature);
 
-                        SetupDiGetDeviceRegistryProperty(devInfo, ref devInfoSet, SPDRP_INSTALL_STATE, ref dwPropRegDataType, buffer, 512, ref dwSize);
+                        SetupDiGetDeviceRegistryProperty(devInfoSet, ref devInfoData, SPDRP_INSTALL_STATE, ref dwPropRegDataType, buffer, 512, ref dwSize);
                         int state = BitConverter.ToInt32(buffer, 0);
                         if (state == 0)
                         {
@@ -735,11 +735,11 @@ namespace IDUUDetection
                             continue;
                         }
 
-                        driverInfo.DriverClassGUID = devInfoSet.ClassGuid.ToString();
+                        driverInfo.DriverClassGUID = devInfoData.ClassGuid.ToString();
 
                         // A failure to build the list throws out of the whole detection; only the
                         // finally block runs, so later devices are not examined.
-                        if (!SetupDiBuildDriverInfoList(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER))
+                        if (!SetupDiBuildDriverInfoList(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER))
                         {
                             // The exception message is only the numeric Win32 error code.
                             throw new Exception(Marshal.GetLastWin32Error().ToString());
@@ -751,7 +751,7 @@ namespace IDUUDetection
                         int j = 0;
 
                         //get all compatable driver versions
-                        SetupDiEnumDriverInfo(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER, j, ref drvData);
+                        SetupDiEnumDriverInfo(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER, j, ref drvData);
                         // The loop test reads the last Win32 error left by SetupDiEnumDriverInfo,
                         // so every path through the body must end with the next enumeration call.
                         // The continue inside the older-date branch calls it first for that
@@ -791,11 +791,11 @@ namespace IDUUDetection
                                     ((List<Dictionary<string, object>>)DeviceDetails["Drivers"]).Add(Entry);
                                     // The index must be advanced before continue, or the same
                                     // entry would be read again without end.
-                                    SetupDiEnumDriverInfo(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER, ++j, ref drvData);
+                                    SetupDiEnumDriverInfo(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER, ++j, ref drvData);
                                     continue;
                                 }
 
-                                driverInfo.infFile = GetDriverInfoDetail(devInfo, ref devInfoSet, ref drvData);
+                                driverInfo.infFile = GetDriverInfoDetail(devInfoSet, ref devInfoData, ref drvData);
                                 // Check if Is4ID driver
                                 if (!string.IsNullOrWhiteSpace(driverInfo.infFile))
                                 {
@@ -853,20 +853,20 @@ namespace IDUUDetection
 
                                 ((List<Dictionary<string, object>>)DeviceDetails["Drivers"]).Add(Entry);
                             }
-                            SetupDiEnumDriverInfo(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER, ++j, ref drvData);
+                            SetupDiEnumDriverInfo(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER, ++j, ref drvData);
                         }
                         // Log DevicEntry to XML File
                         Journal.LogElement("Hardware/Devices", "Device", DeviceDetails);
                     }
                     // This runs for every device that reaches this point, even when no driver list
                     // was built for it in this pass.
-                    SetupDiDestroyDriverInfoList(devInfo, ref devInfoSet, SPDIT_COMPATDRIVER);
+                    SetupDiDestroyDriverInfoList(devInfoSet, ref devInfoData, SPDIT_COMPATDRIVER);
                     i++;
                 }
             }
             finally
             {
-                SetupDiDestroyDeviceInfoList(devInfo);
+                SetupDiDestroyDeviceInfoList(devInfoSet);
                 Marshal.FreeHGlobal(hardwareId);
                 Journal.TraceInformation("IDUU-Detection: Finished detection at " + DateTime.Now.ToLongTimeString());
             }
