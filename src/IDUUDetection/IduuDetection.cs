@@ -308,9 +308,8 @@ namespace IDUUDetection
         public void GetAllHardwareInfo(ref List<DriverInfo> driverList, List<string> includePatterns)
         {
             IntPtr devInfoSet = new IntPtr();
-            IntPtr hardwareId = new IntPtr();
+            IntPtr hardwareId = Marshal.AllocHGlobal(512);
             Byte[] buffer = new Byte[512];
-            hardwareId = Marshal.AllocHGlobal(512);
             SP_DEVINFO_DATA devInfoData = new SP_DEVINFO_DATA(); //structure
             devInfoData.cbSize = Marshal.SizeOf(typeof(SP_DEVINFO_DATA));
             int i = 0;
