@@ -137,13 +137,13 @@ namespace IDUUDetection
         /// </summary>
         private string AddPathToDocument(string path)
         {
-            if (path != "" && !IsValidPath(path))
-                throw new ArgumentException(path);
-
             string dependentXpath = AddValuetoXpath("", _ROOTNODENAME);
 
             if (path == "")
                 return dependentXpath;
+
+            if (!IsValidPath(path))
+                throw new ArgumentException(path);
 
             string[] nodes = path.Split(_DELIMITER);
             List<string> nodeList = nodes.ToList();
